@@ -20,6 +20,15 @@ namespace ALBELOR.Canon
   /// </summary>
   internal class Program
   {
+    /// <summary>
+    /// Message ids on the pipe: the client's commands, then the program's replies and events.
+    /// </summary>
+    internal enum Message
+    {
+      Open, Close, List, TakePicture, StartLiveView, StopLiveView, SwitchTestMode,
+      WindowHandle, Error, DeviceBusy, Picture, CameraConnected, CameraDisconnected, CameraShutdown, CameraAdded
+    }
+
     static MainForm MainForm;
     static object LockObject = new object();
     static bool StandAlone;
@@ -171,6 +180,7 @@ namespace ALBELOR.Canon
     {
       DoWithChecks(() =>
       {
+        if (!Initialize()) return;
         var list = Handler.GetCameraList();
         if (Writer != null)
         {
