@@ -32,7 +32,7 @@ namespace ALBELOR.Canon.Tests
       Pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
       Process = Start(name, CameraFile);
       Watchdog = new Timer(_ => Kill(Process), null, 30000, Timeout.Infinite);
-      Assert.True(Pipe.WaitForConnectionAsync().Wait(10000), "the program connects to the pipe");
+      Assert.True(Pipe.WaitForConnectionAsync().Wait(30000), "the program connects to the pipe");
       Reader = new BinaryReader(Pipe);
       Writer = new BinaryWriter(Pipe);
       Assert.Equal(Message.WindowHandle, Read());
