@@ -142,6 +142,11 @@ namespace ALBELOR.Canon
       {
         Debug.WriteLine("canon host listener exception: " + ex.Message);
       }
+      // The pipe is closed: every later send is skipped.
+      lock (LockObject)
+      {
+        Writer = null;
+      }
       ExitProgram();
     }
 

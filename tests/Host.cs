@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
@@ -65,6 +67,29 @@ namespace ALBELOR.Canon.Tests
     public Message Read()
     {
       return (Message)Reader.ReadInt32();
+    }
+
+    /// <summary>
+    /// Reads what follows Picture and checks that the bytes are a JPEG; returns its size.
+    /// </summary>
+    public Size ReadJpeg(string fileName)
+    {
+      Assert.Equal(fileName, Reader.ReadString());
+      using (var image = Image.FromStream(new MemoryStream(Reader.ReadBytes(Reader.ReadInt32()))))
+      {
+        Assert.Equal(ImageFormat.Jpeg, image.RawFormat);
+        return image.Size;
+      }
+    }
+
+    /// <summary>
+    /// Replaces the camera file at once, as the camera watcher must never see it half written.
+    /// </summary>
+    public void SetCameras(params string[] cameras)
+    {
+      File.WriteAllLines(CameraFile + ".new", cameras);
+      File.Delete(CameraFile);
+      File.Move(CameraFile + ".new", CameraFile);
     }
 
     public void Dispose()
