@@ -17,7 +17,7 @@ namespace ALBELOR.Canon.Client
     {
       var pipeName = "canon-client-" + Guid.NewGuid().ToString("N");
       var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-      var host = Process.Start(new ProcessStartInfo(args[0], pipeName) { UseShellExecute = false });
+      var host = Process.Start(new ProcessStartInfo(Path.GetFullPath(args[0]), pipeName) { UseShellExecute = false });
       pipe.WaitForConnection();
       var printer = new Thread(() => Print(new BinaryReader(pipe), host));
       printer.Start();
