@@ -34,9 +34,8 @@ namespace ALBELOR.Canon.Tests
     {
       using (var process = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
       {
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return output.Trim();
+        Assert.True(process.WaitForExit(20000), "in time: xdotool " + arguments);
+        return process.StandardOutput.ReadToEnd().Trim();
       }
     }
 

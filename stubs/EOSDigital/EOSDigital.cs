@@ -120,6 +120,7 @@ namespace EOSDigital.API
     public bool IsLiveViewOn { get; private set; }
     internal readonly string Line;
     readonly Dictionary<PropertyID, int> Settings = new Dictionary<PropertyID, int>();
+    readonly object BusyLock = new object();
     int BytesPerSector, FreeClusters;
     bool SessionOpen, Busy;
     int PictureCount;
@@ -161,7 +162,7 @@ namespace EOSDigital.API
     public void TakePhotoAsync()
     {
       int number;
-      lock (Settings)
+      lock (BusyLock)
       {
         if (Busy) throw new SDKException(ErrorCode.DEVICE_BUSY);
         Busy = true;
@@ -176,7 +177,7 @@ namespace EOSDigital.API
 
     public Stream DownloadFile(DownloadInfo info)
     {
-      lock (Settings) Busy = false;
+      lock (BusyLock) Busy = false;
       return new MemoryStream(info.Data);
     }
 
