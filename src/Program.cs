@@ -514,12 +514,13 @@ namespace ALBELOR.Canon
 
     /// <summary>
     /// The client is told Connected when test mode turns on; when it turns off it is told
-    /// Disconnected and real cameras are checked again.
+    /// Disconnected, unless a camera session stays open, and real cameras are checked again.
     /// </summary>
     internal static void SwitchTestMode()
     {
       TestMode = !TestMode;
-      SendMessage(TestMode ? Message.CameraConnected : Message.CameraDisconnected);
+      if (TestMode || CurrentCamera == null)
+        SendMessage(TestMode ? Message.CameraConnected : Message.CameraDisconnected);
       if (!TestMode) CheckCameras();
       InvalidateMainForm();
     }
@@ -532,9 +533,11 @@ namespace ALBELOR.Canon
 
     private static byte[] ScreenShotAsJpg()
     {
-      var screenShot = ScreenShot();
-      var jpgArray = SaveImageAsJpeg(screenShot);
-      return jpgArray;
+      using (var screenShot = ScreenShot())
+      {
+        var jpgArray = SaveImageAsJpeg(screenShot);
+        return jpgArray;
+      }
     }
 
     private static Image ScreenShot()
