@@ -535,8 +535,7 @@ namespace ALBELOR.Canon
     {
       using (var screenShot = ScreenShot())
       {
-        var jpgArray = SaveImageAsJpeg(screenShot);
-        return jpgArray;
+        return SaveImageAsJpeg(screenShot);
       }
     }
 
@@ -544,8 +543,7 @@ namespace ALBELOR.Canon
     {
       var screenRectangle = Screen.PrimaryScreen.Bounds;
       var hwnd = GetDesktopWindow();
-      var img = GetWindowBitmap(hwnd, screenRectangle);
-      return img;
+      return GetWindowBitmap(hwnd, screenRectangle);
     }
 
     private static Image GetWindowBitmap(IntPtr hWindow, Rectangle rect)
@@ -608,7 +606,7 @@ namespace ALBELOR.Canon
 
     public static EncoderParameters GetQualityEncoderParameters(int quality)
     {
-      var qualityParam = new EncoderParameter(Encoder.Quality, (long)quality);
+      var qualityParam = new EncoderParameter(Encoder.Quality, quality);
       var encoderParams = new EncoderParameters(1);
       encoderParams.Param[0] = qualityParam;
       return encoderParams;
